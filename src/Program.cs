@@ -137,7 +137,7 @@ internal static partial class HelperConfig
     private static DateTime _lastWrite = DateTime.MinValue;
     private static readonly object WriteLock = new();
 
-    private static string ConfigPath => Path.Combine(
+    internal static string ConfigPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "BrowserMediaControls", "config.json");
 
@@ -425,7 +425,8 @@ internal static class Relay
                 System.Net.Sockets.AddressFamily.InterNetwork,
                 System.Net.Sockets.SocketType.Dgram,
                 System.Net.Sockets.ProtocolType.Udp);
-            s.Connect("8.8.8.8", 53);
+            // Nothing is sent: the routing table picks the local address. BMCHELPER_PROBE_ADDRESS overrides the target (tests).
+            s.Connect(Environment.GetEnvironmentVariable("BMCHELPER_PROBE_ADDRESS") ?? "8.8.8.8", 53);
             return (s.LocalEndPoint as System.Net.IPEndPoint)?.Address.ToString() ?? "";
         }
         catch { return ""; }
