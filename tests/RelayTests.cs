@@ -60,6 +60,7 @@ public class RelayTests
 
         HelperProcess.Eventually(() => helper.Log.Contains("Multi-PC extension listener on 21226"));
         using var widget = new Client("/");
+        widget.Next(); // snapshot, then the widget's GET_STATUS round goes out at once
         using var remote = new Client("/?client=chrome&token=t&pin=1234", 21226);
         Assert.Equal(Status, remote.Next());
         remote.Send("""{"type":"GET_HOST_INFO","token":"t"}""");
@@ -95,6 +96,7 @@ public class RelayTests
     {
         using var helper = new HelperProcess();
         using var widget = new Client("/");
+        widget.Next();
         using var brave = new Client("/?client=brave&token=b", 21221);
         Assert.Equal(Status, brave.Next());
 
