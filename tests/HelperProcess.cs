@@ -33,7 +33,7 @@ internal sealed class HelperProcess : IDisposable
     {
         get
         {
-            string path = Path.Combine(DataHome, "BrowserMediaControls", "helper.log");
+            string path = Path.Combine(Path.GetDirectoryName(ConfigFile)!, "helper.log");
             if (!File.Exists(path)) return "";
             using var r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             return r.ReadToEnd();
@@ -90,14 +90,14 @@ internal sealed class Client : IDisposable
     /// <summary>The next message (or "closed CODE REASON"), null when none comes in time.</summary>
     public string? Next(int ms = 5000) => _inbox.TryTake(out var m, ms) ? m : null;
 
-    /// <summary>Skips messages until one holds all parts.</summary>
-    public string Expect(params string[] parts)
+    /// <summary>Skips messages until one holds the part.</summary>
+    public string Expect(string part)
     {
         while (true)
         {
             string? m = Next(10000);
-            Assert.True(m != null, "no message with " + string.Join(", ", parts));
-            if (parts.All(m.Contains)) return m;
+            Assert.True(m != null, "no message with " + part);
+            if (m.Contains(part)) return m;
         }
     }
 
