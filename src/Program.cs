@@ -10,6 +10,7 @@ internal static class Program
 {
     private static readonly Dictionary<int, WsServer> Servers = new();
     private static Mutex? _ownedMutex;
+    private static int _remotePort; // port of the running multi-PC listener
     private static readonly HashSet<string> KnownBrowsers =
         new(StringComparer.OrdinalIgnoreCase) { "chrome", "firefox", "brave", "opera", "edge", "chromium" };
 
@@ -102,20 +103,22 @@ internal static class Program
         {
             if (!Servers.ContainsKey(rp))
             {
+                if (Servers.Remove(_remotePort, out var old)) old.Stop(); // remotePort changed
                 var s = WsServer.TryStart(rp,
                     (conn, query) => Relay.OnRemoteExtensionConnect(conn, query, BrowserFromQuery(query)),
                     System.Net.IPAddress.Any);
                 if (s != null)
                 {
                     Servers[rp] = s;
+                    _remotePort = rp;
                     Log.Write($"Multi-PC extension listener on {rp} (LAN)");
                 }
             }
         }
-        else if (Servers.TryGetValue(rp, out var existing))
+        else if (Servers.TryGetValue(_remotePort, out var existing))
         {
             existing.Stop();
-            Servers.Remove(rp);
+            Servers.Remove(_remotePort);
             Log.Write("Multi-PC listener stopped (disabled in config)");
         }
     }
