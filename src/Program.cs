@@ -84,16 +84,16 @@ internal static class Program
             if (s != null)
             {
                 Servers[21221] = s;
-                Log.Write($"Extension server listening on {21221}");
+                Log.Write("Extension server listening on 21221");
             }
         }
         if (!Servers.ContainsKey(21222))
         {
-            var s = WsServer.TryStart(21222, (conn, __) => Relay.OnWidgetConnect(conn));
+            var s = WsServer.TryStart(21222, (conn, _) => Relay.OnWidgetConnect(conn));
             if (s != null)
             {
                 Servers[21222] = s;
-                Log.Write($"Widget relay listening on {21222}");
+                Log.Write("Widget relay listening on 21222");
             }
         }
 
