@@ -254,9 +254,9 @@ internal static class Relay
 
         if ((string?)msg["type"] == "GET_HOST_INFO")
         {
-            bool loop = browser.StartsWith("pc2-", StringComparison.Ordinal) ||
-                        (conn.RemoteAddress is { } ra && !System.Net.IPAddress.IsLoopback(ra));
-            if (loop) return; // remote (multi-PC) connection — host info is only given to local extensions
+            bool remote = browser.StartsWith("pc2-", StringComparison.Ordinal) ||
+                          (conn.RemoteAddress is { } ra && !System.Net.IPAddress.IsLoopback(ra));
+            if (remote) return; // remote (multi-PC) connection — host info is only given to local extensions
             conn.SendText($"{{\"action\":\"HOST_INFO\",\"ip\":\"{JsonEscapeStr(PrimaryIPv4())}\",\"pin\":\"{JsonEscapeStr(HelperConfig.Pin)}\",\"remoteEnabled\":{(HelperConfig.RemoteAccess ? "true" : "false")},\"name\":\"{JsonEscapeStr(HelperConfig.Name)}\"}}");
             return;
         }
@@ -391,12 +391,12 @@ internal static class Relay
         var forwarded = new JsonObject { ["action"] = action };
         if (cmd["payload"] is { } payload)
             forwarded["payload"] = payload.DeepClone();
-        if (cmd["targetTabId"] is JsonValue tv && tv.TryGetValue<double>(out double did))
-            forwarded["targetTabId"] = did;
+        if (cmd["targetTabId"] is JsonValue tv && tv.TryGetValue<double>(out double tabId))
+            forwarded["targetTabId"] = tabId;
         if (cmd["targetMediaId"] is { } mv)
             forwarded["targetMediaId"] = mv.ToString();
-        if (cmd["targetSite"] is JsonValue sv && sv.TryGetValue<string>(out var s))
-            forwarded["targetSite"] = s;
+        if (cmd["targetSite"] is JsonValue sv && sv.TryGetValue<string>(out var site))
+            forwarded["targetSite"] = site;
 
         target.SendText(forwarded.ToJsonString());
     }
