@@ -163,7 +163,7 @@ internal static partial class HelperConfig
             Pin = (string?)root["pin"] ?? "";
             RemotePort = root["remotePort"] is JsonValue p && p.TryGetValue<int>(out var port) && port > 0 && port < 65536 ? port : 21226;
             var serverName = (string?)root["name"];
-            Name = (serverName is { Length: > 0 }) ? serverName! : Environment.MachineName;
+            Name = serverName is { Length: > 0 } ? serverName : Environment.MachineName;
             if (string.IsNullOrEmpty(Pin)) RemoteAccess = false;
             Log.Write($"Config loaded (remoteAccess={RemoteAccess}, port={RemotePort})");
         }
@@ -437,7 +437,7 @@ internal static class Relay
 
     private static string SnapshotJson()
     {
-        var sb = new System.Text.StringBuilder("{\"type\":\"SNAPSHOT\",\"sessions\":[");
+        var sb = new StringBuilder("{\"type\":\"SNAPSHOT\",\"sessions\":[");
         lock (Lock)
         {
             bool first = true;
